@@ -71,7 +71,7 @@ namespace BraveTor.Stubs
 
         string Releases()
         {
-            return "[" + string.Join(",", Directory.GetDirectories(_folder).Select(release =>
+            return "[" + string.Join(",", Directory.GetDirectories(_folder).OrderBy(release => release).Select(release =>
             {
                 string name = Path.GetFileName(release);
                 string assets = string.Join(",", Directory.GetFiles(release).Select(file =>
