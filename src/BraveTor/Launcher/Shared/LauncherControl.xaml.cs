@@ -32,11 +32,11 @@ namespace BraveTor.Launcher.Shared
 
         public LauncherControl(string respoName, Window father, bool withoutRun)
         {
-            KillExistingProcess();
-
             _repoName = respoName;
             _window = father;
             _withoutRun = withoutRun;
+
+            KillExistingProcess();
             InitializeComponent();
 
 
@@ -81,7 +81,10 @@ namespace BraveTor.Launcher.Shared
             catch (Exception ex)
             {
                 Logger.WriteLine($"Catch Exception {ex.Message} \n {ex.StackTrace}");
-                ShutdownApp();
+                new Thread(() =>
+                {
+                    ShutdownApp();
+                }).Start();
             }
         }
 
@@ -171,8 +174,9 @@ namespace BraveTor.Launcher.Shared
 
               }));
 
-            _processController
-                .DownloadAndInstallNewVersion(newVersion.TagModel, tb_proc);
+            if (!_processController
+                .DownloadAndInstallNewVersion(newVersion.TagModel, tb_proc))
+                return;
 
             UpdateDatabase();
 
@@ -213,7 +217,8 @@ namespace BraveTor.Launcher.Shared
                     var processes = Process.GetProcessesByName(fWithoutExe);
                     foreach (Process p in processes)
                     {
-                        p.Kill();
+                        if (p.Id != Process.GetCurrentProcess().Id)
+                            p.Kill();
                     }
                 }
             }

@@ -75,13 +75,13 @@ namespace BraveTor.Launcher.Shared
                     var client = new WebClient();
                     client.DownloadProgressChanged += (sender, e) =>
                     {
+                        abortStamp = DateTime.Now.AddSeconds(10);
                         if (e.ProgressPercentage > Procent + 2)
                         {
                             Logger.WriteLine($"Event DownloadProgressChanged ({e.ProgressPercentage}%)");
 
                             Procent = e.ProgressPercentage;
                             SetValueTextBox(tbUpdateInfo, $" Pobrano {e.BytesReceived / 1000000}/{e.TotalBytesToReceive / 1000000}MB ({e.ProgressPercentage}%)");
-                            abortStamp = DateTime.Now.AddSeconds(10);
                         }
                     };
 
@@ -124,6 +124,7 @@ namespace BraveTor.Launcher.Shared
                     else
                     {
                         Logger.WriteLine($"Timeout when download data {asset.BrowserDownloadUrl}");
+                        client.CancelAsync();
                         return false;
                     }
                 }
@@ -143,12 +144,14 @@ namespace BraveTor.Launcher.Shared
         {
             try
             {
-                SQLiteConnection myConnection = new SQLiteConnection("Data Source=PFstorage.db;Version=3;");
-                SQLiteCommand myCommandCheckTable = new SQLiteCommand(@"Update [user] SET [FirstRun] = 1");
-                myCommandCheckTable.Connection = myConnection;
-                myConnection.Open();
-                myCommandCheckTable.ExecuteNonQuery();
-                myConnection.Close();
+                using (SQLiteConnection myConnection = new SQLiteConnection("Data Source=PFstorage.db;Version=3;"))
+                {
+                    SQLiteCommand myCommandCheckTable = new SQLiteCommand(@"Update [user] SET [FirstRun] = 1");
+                    myCommandCheckTable.Connection = myConnection;
+                    myConnection.Open();
+                    myCommandCheckTable.ExecuteNonQuery();
+                    myConnection.Close();
+                }
             }
             catch(Exception ex)
             {
