@@ -205,10 +205,10 @@ namespace Costura
                 return existing;
             }
 
-            var existing2 = ReadFromDiskCache(tempBasePath, requestedAssemblyName);
-            if (existing2 != null)
+            var cached = ReadFromDiskCache(tempBasePath, requestedAssemblyName);
+            if (cached != null)
             {
-                return existing2;
+                return cached;
             }
 
             var assembly = ReadFromEmbeddedResources(assemblyNames, symbolNames, requestedAssemblyName);
@@ -360,19 +360,19 @@ namespace Costura
         static void PreloadUnmanagedLibraries(string hash, string tempBasePath, IEnumerable<string> libs, Dictionary<string, string> checksums)
         {
             var mutexId = string.Format("Global\\Costura{0}", hash);
-            using (var metro = new Mutex(false, mutexId))
+            using (var mutex = new Mutex(false, mutexId))
             {
                 var access = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
                 var securitySettings = new MutexSecurity();
                 securitySettings.AddAccessRule(access);
-                metro.SetAccessControl(securitySettings);
+                mutex.SetAccessControl(securitySettings);
 
                 var hasHandle = false;
                 try
                 {
                     try
                     {
-                        hasHandle = metro.WaitOne(60000, false);
+                        hasHandle = mutex.WaitOne(60000, false);
                         if (hasHandle == false)
                             throw new TimeoutException("Timeout waiting for exclusive access");
                     }
@@ -389,7 +389,7 @@ namespace Costura
                 finally
                 {
                     if (hasHandle)
-                        metro.ReleaseMutex();
+                        mutex.ReleaseMutex();
                 }
             }
         }

@@ -30,17 +30,17 @@ namespace BraveTor.Launcher.Shared
         private bool _withoutRun = false;
         #endregion
 
-        public LauncherControl(string respoName, Window father, bool withoutRun)
+        public LauncherControl(string repoName, Window window, bool withoutRun)
         {
-            _repoName = respoName;
-            _window = father;
+            _repoName = repoName;
+            _window = window;
             _withoutRun = withoutRun;
 
             KillExistingProcess();
             InitializeComponent();
 
 
-            if (respoName == "BraveTorVersionBETA")
+            if (repoName == "BraveTorVersionBETA")
                 tbWesjaSerwisowa.Visibility = Visibility.Visible;
 
             this.Loaded += LauncherControl_Loaded;
@@ -229,12 +229,12 @@ namespace BraveTor.Launcher.Shared
                 if (_repoName == "BraveTorVersionBETA")
                     appLauncher += ".Beta";
 
-                Process[] pro = Process.GetProcessesByName(appLauncher);
-                foreach (Process tempp in pro)
+                Process[] launchers = Process.GetProcessesByName(appLauncher);
+                foreach (Process launcher in launchers)
                 {
-                    if (tempp.Id != Process.GetCurrentProcess().Id)
+                    if (launcher.Id != Process.GetCurrentProcess().Id)
                     {
-                        tempp.Kill();
+                        launcher.Kill();
                     }
                 }
             }

@@ -146,10 +146,10 @@ namespace BraveTor.Launcher.Shared
             {
                 using (SQLiteConnection myConnection = new SQLiteConnection("Data Source=PFstorage.db;Version=3;"))
                 {
-                    SQLiteCommand myCommandCheckTable = new SQLiteCommand(@"Update [user] SET [FirstRun] = 1");
-                    myCommandCheckTable.Connection = myConnection;
+                    SQLiteCommand myCommandSetFirstRun = new SQLiteCommand(@"Update [user] SET [FirstRun] = 1");
+                    myCommandSetFirstRun.Connection = myConnection;
                     myConnection.Open();
-                    myCommandCheckTable.ExecuteNonQuery();
+                    myCommandSetFirstRun.ExecuteNonQuery();
                     myConnection.Close();
                 }
             }
