@@ -74,11 +74,10 @@ namespace Costura
 
             string bitness = IntPtr.Size == 8 ? "64" : "32";
 
-            string prefix = tempBasePath;
 
             // Try to read the assemly into a pre-determined place on the disk.
  
-                    var path = Path.Combine(prefix, name + ".dll");
+                    var path = Path.Combine(tempBasePath, name + ".dll");
                     if (File.Exists(path))
                     {
                         return Assembly.LoadFile(path);
@@ -91,7 +90,7 @@ namespace Costura
                     }
                  
             
-            var folderPath = Path.Combine(prefix, bitness);
+            var folderPath = Path.Combine(tempBasePath, bitness);
             
                     path = Path.Combine(folderPath, name + ".dll");
                     if (File.Exists(path))

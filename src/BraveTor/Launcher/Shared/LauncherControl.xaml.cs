@@ -19,7 +19,7 @@ namespace BraveTor.Launcher.Shared
     public partial class LauncherControl : UserControl
     {
         #region Fields
-        private static string childFileName = $"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BraveTor.exe")}";
+        private static string childFileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BraveTor.exe");
         private bool _shown = false;
         private bool _oldVersionExist = false;
         private ProcessController _processController = null;
@@ -121,7 +121,7 @@ namespace BraveTor.Launcher.Shared
 
                 ShutdownApp();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Logger.WriteLine($"Catch Exception {ex.Message} \n {ex.StackTrace}");
                 ShutdownApp();
@@ -198,7 +198,7 @@ namespace BraveTor.Launcher.Shared
 
         private Rest DownloadVersionHistory(out List<TagModel> releseVersionProgram)
         {
-            Rest service = new BraveTor.Github.Rest();
+            Rest service = new Rest();
             List<TagModel> releseVersion = service.Get($"https://api.github.com/repos/BraveTor/{_repoName}/releases");
             releseVersionProgram = releseVersion.Where(t => t.Name.StartsWith("BraveTorDesktopApp")).ToList();
             Logger.WriteLine($"releseVersionProgram is {releseVersionProgram.Count} where Name.StartsWith(\"BraveTorDesktopApp\")");
@@ -248,7 +248,7 @@ namespace BraveTor.Launcher.Shared
 
         private void btExit_Click(object sender, RoutedEventArgs e)
         {
-            Application.Current.Shutdown(); ;
+            Application.Current.Shutdown();
             Process.GetCurrentProcess().Kill();
         }
     }

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -70,7 +69,6 @@ namespace BraveTor.Launcher.Shared
                     List<byte> data = new List<byte>();
 
                     int Procent = 0;
-                    var asm = Assembly.GetExecutingAssembly();
                     string FilePath = Path.Combine(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory), fileName);
                     var client = new WebClient();
                     client.DownloadProgressChanged += (sender, e) =>
@@ -137,7 +135,7 @@ namespace BraveTor.Launcher.Shared
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
               new Action(() =>
               {
-                  tb.Content = $"{value}";
+                  tb.Content = value;
               }));
         }
         public ProcessController UpdateDatabase()
